@@ -13,11 +13,20 @@ namespace GameLauncher
         public bool AllowOffline = true;
 
         /// <summary>
-        /// Always returns the built-in defaults. The root argument is not read.
+        /// Reads section [Launcher] of GameLauncher.ini in root. Keys the file leaves out, or a
+        /// missing file, keep the built-in defaults.
         /// </summary>
         public static Config Load(string root)
         {
-            return new Config();
+            Config c = new Config();
+            L2Update.Ini ini = L2Update.Ini.Load(System.IO.Path.Combine(root, "GameLauncher.ini"));
+            c.Title = ini.Get("Launcher", "Title", c.Title);
+            c.UpdateUrl = ini.Get("Launcher", "UpdateUrl", c.UpdateUrl);
+            c.Website = ini.Get("Launcher", "Website", c.Website);
+            c.GameExe = ini.Get("Launcher", "GameExe", c.GameExe);
+            c.CloseOnPlay = ini.GetBool("Launcher", "CloseOnPlay", c.CloseOnPlay);
+            c.AllowOffline = ini.GetBool("Launcher", "AllowOffline", c.AllowOffline);
+            return c;
         }
     }
 }
