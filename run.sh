@@ -12,7 +12,7 @@ export LD_LIBRARY_PATH="$PWD/build/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" 
 case "${1:-test}" in
 test)
   out=tests/GameLauncher.Tests/bin/Debug/net48
-  xvfb-run -a mono "$out/xunit.console.exe" "$out/GameLauncher.Tests.dll" -parallel none -noshadow
+  timeout 1200 xvfb-run -a mono "$out/xunit.console.exe" "$out/GameLauncher.Tests.dll" -parallel none -noshadow
   ;;
 start)
   port=${PORT:-8765}

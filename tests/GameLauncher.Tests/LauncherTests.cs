@@ -116,7 +116,7 @@ namespace GameLauncher.Tests
             Get<Button>(f, "_play").PerformClick();
             Assert.True(f.IsDisposed);
             string log = Path.Combine(Sys, "L2.log");
-            Env.Pump(delegate { return File.Exists(log); }, delegate { return "no L2.log"; });
+            Env.Pump(delegate { return File.Exists(log) && File.ReadAllText(log).EndsWith("\n"); }, delegate { return "no L2.log"; });
             Assert.Equal("-lang=e -stand-in | " + Sys + "\n", File.ReadAllText(log));
         }
 
@@ -167,7 +167,11 @@ namespace GameLauncher.Tests
                 foreach (string site in sites)
                 {
                     Ini("Website=" + site);
-                    using (MainForm f = Open()) Get<Button>(f, "_site").PerformClick();
+                    using (MainForm f = Open())
+                    {
+                        WaitStatus(f, "Ready to play.");
+                        Get<Button>(f, "_site").PerformClick();
+                    }
                 }
                 Env.Pump(delegate { return File.Exists(opened); }, delegate { return "nothing opened"; });
                 Assert.Equal(new[] { sites[1] }, File.ReadAllLines(opened));

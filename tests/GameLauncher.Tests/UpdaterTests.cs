@@ -189,6 +189,26 @@ namespace GameLauncher.Tests
         }
 
         [Fact]
+        public void Config_Load_ReadsIniInRoot_BuiltInValuesForTheRest()
+        {
+            string d = Env.NewDir();
+            Config builtIn = new Config(), none = Config.Load(d);
+            File.WriteAllText(Path.Combine(d, "GameLauncher.ini"), "[Launcher]\nUpdateUrl=http://127.0.0.1:9/\nCloseOnPlay=0\n");
+            Config c = Config.Load(d);
+            Assert.Equal("http://127.0.0.1:9/", c.UpdateUrl);
+            Assert.False(c.CloseOnPlay);
+            foreach (Config other in new[] { c, none })
+            {
+                Assert.Equal(builtIn.Title, other.Title);
+                Assert.Equal(builtIn.Website, other.Website);
+                Assert.Equal(builtIn.GameExe, other.GameExe);
+                Assert.True(other.AllowOffline);
+            }
+            Assert.Equal(builtIn.UpdateUrl, none.UpdateUrl);
+            Assert.True(none.CloseOnPlay);
+        }
+
+        [Fact]
         public void WildcardList_MatchesNamesOrWholePaths()
         {
             WildcardList w = new WildcardList("*.INT; L2.?xe ;System/*.dat");
