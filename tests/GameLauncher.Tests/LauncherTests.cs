@@ -99,8 +99,8 @@ namespace GameLauncher.Tests
         public void UnreachableServer_PlayFollowsAllowOffline(bool allow)
         {
             Env.Write(Sys, "L2.exe", "installed earlier");
-            File.WriteAllText(Path.Combine(Root, "GameLauncher.ini"),
-                "[Launcher]\nUpdateUrl=http://127.0.0.1:" + Env.FreePort() + "/\nAllowOffline=" + (allow ? "1" : "0") + "\n");
+            // A later UpdateUrl overrides the one Ini writes first.
+            Ini("UpdateUrl=http://127.0.0.1:" + Env.FreePort() + "/\nAllowOffline=" + (allow ? "1" : "0"));
             using (MainForm f = Open())
             {
                 WaitStatus(f, "Update server unreachable: ");
@@ -157,8 +157,9 @@ namespace GameLauncher.Tests
             string[] sites = { "file:///etc/hostname", "http://127.0.0.1:" + _server.Port + "/news.txt" };
             foreach (string site in sites)
             {
-                Env.Write(bin, site.Replace("//", "/"), "#!/bin/sh\necho '" + site + "' >> " + opened + "\n");
-                Process.Start("chmod", "+x " + Path.Combine(bin, site.Replace("//", "/"))).WaitForExit();
+                string script = site.Replace("//", "/");
+                Env.Write(bin, script, "#!/bin/sh\necho '" + site + "' >> " + opened + "\n");
+                Process.Start("chmod", "+x " + Path.Combine(bin, script)).WaitForExit();
             }
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
