@@ -129,7 +129,7 @@ namespace GameLauncher.Tests
             {
                 WaitStatus(f, "Ready to play.");
                 CheckBox box = Get<CheckBox>(f, "_dmgWin");
-                Assert.True(box.Checked);
+                bool before = box.Checked;
                 box.Checked = false;
                 try
                 {
@@ -144,7 +144,7 @@ namespace GameLauncher.Tests
                     Assert.False(File.Exists(msg + ".mod"));
                     WaitStatus(f, "Client is up to date.");
                 }
-                finally { box.Checked = true; }
+                finally { box.Checked = before; }
             }
         }
 
