@@ -117,7 +117,7 @@ namespace L2LoginManager
             Value.ExePath = _exe.Text.Trim();
             // The advanced timing/keys/method settings are set to their defaults
             // here rather than shown on the form.
-            Value.StartDelayMs = 200;
+            Value.StartDelayMs = 6000;
             Value.KeyDelayMs = 45;
             Value.FocusTabs = 0;
             Value.SendMethod = 0;

@@ -85,6 +85,22 @@ namespace GameLauncher.Tests
             }
         }
 
+        [Fact]
+        public void EditForm_Save_GivesTheAccountTheDefaultTimings()
+        {
+            string exe = Path.Combine(Env.NewDir(), "L2.exe");
+            File.WriteAllText(exe, "");
+            Account a = NewAccount(exe, 2);
+            using (EditForm f = new EditForm(a))
+            {
+                f.Show();
+                ((Button)f.AcceptButton).PerformClick();
+            }
+            Assert.Equal("Ab1", a.Description);
+            Assert.Equal(new Account().StartDelayMs, a.StartDelayMs);
+            Assert.Equal(0, a.SendMethod);
+        }
+
         class Calibrate : CalibrateForm
         {
             public void PressF8()
