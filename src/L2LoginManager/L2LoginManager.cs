@@ -409,6 +409,11 @@ namespace L2LoginManager
                     throw new Exception("Client not found:\r\n" + a.ExePath);
 
                 status("Starting client...");
+                string procName = Path.GetFileNameWithoutExtension(a.ExePath);
+                // Clients of the same name that run already are left out of the name search below.
+                List<int> before = new List<int>();
+                foreach (Process p in Process.GetProcessesByName(procName)) { before.Add(p.Id); p.Dispose(); }
+
                 // Process.Start can return null when no new process is created, so focusPid then
                 // stays 0 and only the name search runs.
                 Process launched = Process.Start(new ProcessStartInfo
@@ -419,15 +424,14 @@ namespace L2LoginManager
                     UseShellExecute = true
                 });
 
-                string procName = Path.GetFileNameWithoutExtension(a.ExePath);
-
                 // Wait for a window owned by the launched pid. Some clients re-exec,
-                // so fall back to any running process with the same name.
+                // so fall back to a process with the same name started since.
                 status("Waiting for the client window...");
                 IntPtr hwnd = IntPtr.Zero;
                 // Polls every 400 ms for up to 90 seconds of wall-clock time.
                 DateTime deadline = DateTime.UtcNow.AddSeconds(90);
                 int focusPid = (launched != null) ? launched.Id : 0;
+                if (launched != null) launched.Dispose();
 
                 while (DateTime.UtcNow < deadline)
                 {
@@ -436,14 +440,14 @@ namespace L2LoginManager
                     // If this pid re-execed into a child, find ITS window too.
                     if (hwnd == IntPtr.Zero)
                     {
-                        // The name search may also match an instance of the same client that was
-                        // already running.
                         Process[] ps = Process.GetProcessesByName(procName);
                         foreach (Process p in ps)
                         {
+                            if (before.Contains(p.Id)) continue;
                             IntPtr h = FindClientWindow(p.Id);
                             if (h != IntPtr.Zero) { hwnd = h; break; }
                         }
+                        foreach (Process p in ps) p.Dispose();
                     }
 
                     if (hwnd != IntPtr.Zero) break;

@@ -1,8 +1,8 @@
 /*
  * Stand-in for Windows' user32.dll, which these machines lack: the window and input calls that
  * L2LoginManager.Native imports, built as libuser32.so so that mono finds it on LD_LIBRARY_PATH.
- * It is not a window manager. Every running process has one visible 800x600 top-level window,
- * whose handle is the process id. Input is not delivered anywhere: what would reach a window is
+ * It is not a window manager. Every running process has one 800x600 top-level window, whose
+ * handle is the process id and which shows one second after the process starts. Input is not delivered anywhere: what would reach a window is
  * written, a line each, to the file named by USER32_LOG (standard error when unset):
  *   foreground <h> | click <x> <y> | char <h> <c> | key <h> TAB | key <h> RETURN
  */
@@ -13,6 +13,8 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
 
 typedef int BOOL;
 typedef void *HWND;
@@ -111,7 +113,25 @@ uint32_t GetWindowThreadProcessId(HWND h, uint32_t *pid)
     return (uint32_t)id(h);
 }
 
-BOOL IsWindowVisible(HWND h) { return id(h) > 0 && (kill((pid_t)id(h), 0) == 0 || errno == EPERM); }
+/* Seconds since the process h started, from /proc: its stat's 22nd field against the uptime. */
+static double age(HWND h)
+{
+    char path[64], line[1024], *p;
+    unsigned long long start = 0;
+    double up = 0;
+    FILE *f;
+    snprintf(path, sizeof path, "/proc/%ld/stat", id(h));
+    if (!(f = fopen(path, "r"))) return 0;
+    p = fgets(line, sizeof line, f) ? strrchr(line, ')') : NULL;
+    fclose(f);
+    if (!p || sscanf(p + 2, "%*c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %*u %*u %*d %*d %*d %*d %*d %*d %llu", &start) != 1) return 0;
+    if (!(f = fopen("/proc/uptime", "r"))) return 0;
+    if (fscanf(f, "%lf", &up) != 1) up = 0;
+    fclose(f);
+    return up - (double)start / sysconf(_SC_CLK_TCK);
+}
+
+BOOL IsWindowVisible(HWND h) { return id(h) > 0 && (kill((pid_t)id(h), 0) == 0 || errno == EPERM) && age(h) >= 1; }
 
 BOOL GetWindowRect(HWND h, RECT *r) { r->left = 0; r->top = 0; r->right = 800; r->bottom = 600; return 1; }
 BOOL GetClientRect(HWND h, RECT *r) { return GetWindowRect(h, r); }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -42,6 +43,32 @@ namespace GameLauncher.Tests
             string[] typed = { "A", "b", "1", null, "p", "|", "é", "" };
             Assert.Equal(typed.Select(c => c == null ? "key " + h + " TAB" : c == "" ? "key " + h + " RETURN" : "char " + h + " " + c),
                          lines.Skip(1));
+        }
+
+        // Mono names a managed exe's process "mono-sgen", a native one after its file: the clients
+        // here are copies of sleep, so that the name search finds the one already running.
+        [Fact]
+        public void Run_TypesIntoTheNewClient_NotOneOfTheSameNameAlreadyRunning()
+        {
+            string dir = Env.NewDir(), log = Path.Combine(dir, "user32.log");
+            string running = Path.Combine(dir, "old", "L2.exe"), exe = Path.Combine(dir, "new", "L2.exe");
+            foreach (string e in new[] { running, exe })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(e));
+                File.Copy("/bin/sleep", e);
+            }
+            Environment.SetEnvironmentVariable("USER32_LOG", log);
+            using (Process old = Process.Start(running, "30"))
+                try
+                {
+                    Env.Pump(delegate { return Auto.FindClientWindow(old.Id) != IntPtr.Zero; }, delegate { return "no window"; });
+                    Account a = NewAccount(exe, 2);
+                    a.Args = "10";
+                    Auto.Run(a, delegate(string s) { });
+                    string h = File.ReadLines(log).First().Substring("foreground ".Length);
+                    Assert.Contains(exe, File.ReadAllText("/proc/" + h + "/cmdline"));
+                }
+                finally { old.Kill(); }
         }
 
         [Fact]
