@@ -2,8 +2,9 @@
  * Stand-in for Windows' user32.dll, which these machines lack: the window and input calls that
  * L2LoginManager.Native imports, built as libuser32.so so that mono finds it on LD_LIBRARY_PATH.
  * It is not a window manager. Every running process has one 800x600 top-level window, whose
- * handle is the process id and which shows one second after the process starts. Input is not delivered anywhere: what would reach a window is
- * written, a line each, to the file named by USER32_LOG (standard error when unset):
+ * handle is the process id and which shows one second after the process starts. Input is not
+ * delivered anywhere: what would reach a window is written, a line each, to the file named by
+ * USER32_LOG (standard error when unset):
  *   foreground <h> | click <x> <y> | char <h> <c> | key <h> TAB | key <h> RETURN
  */
 #include <dirent.h>
